@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Net;
+using System.Configuration;
 using System.Linq;
 using libsarvmono;
 using System.Collections.Generic;
@@ -180,7 +181,8 @@ namespace P_1003_MOVETOSARV
                 // The remote name is built from the matched IDRegistro, so files found via the
                 // IDPais prefix upload under the prefixed name.
                 bool resultado = UploadFTP(item.Archivo, Server, "/home/sarv/SERVER_SARV_MONO/Huellas_Programacion",
-                                           "sarv", "<FTP_PASSWORD>", item.g.IDRegistro + ".mp3");
+                                           ConfigurationManager.AppSettings["UsuarioFTP"], ConfigurationManager.AppSettings["PasswordFTP"],
+                                           item.g.IDRegistro + ".mp3");
                 if (resultado)
                 {
                     FileInfo Itema = new FileInfo(item.Archivo);
@@ -222,9 +224,8 @@ namespace P_1003_MOVETOSARV
             queMeInteresaGrabar.IDPais = idpais;
             queMeInteresaGrabar.DiasAtras = diasx;
             queMeInteresaGrabar.Servers = new List<string>();
-            // Entries are kept as typed, with spaces or empty items if given, and each becomes a
-            // server host in the FTP URI.
-            var separados = Servers.Split(',');
+            // Spaces and empty items are dropped, and each entry becomes a server host in the FTP URI.
+            var separados = Servers.Replace(" ", string.Empty).Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
             foreach (var item in separados)
             {
                 queMeInteresaGrabar.Servers.Add(item);

@@ -20,8 +20,8 @@ namespace P_1003_MOVETOSARV
         public int ArchivosEnviar { get; set; }
 
         /// <summary>
-        /// Never set by setup, so it is null unless added by hand; the report then sends an empty
-        /// string.
+        /// Never set by setup, so it is null unless added by hand; the report then uses the machine
+        /// name.
         /// </summary>
         public string IDComputadora { get; set; }
         public static string strDireccion = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "paramMove.txt").ToString();

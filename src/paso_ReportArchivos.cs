@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using libsarvmono;
 using Newtonsoft.Json;
 using System;
+using System.Configuration;
 
 namespace P_1003_MOVETOSARV
 {
@@ -94,7 +95,7 @@ namespace P_1003_MOVETOSARV
         {
             try
             {
-                string strConexion = "server=dbmysql4.example;uid=sa;pwd=<DB_PASSWORD>;database=db_sarv_radio;";
+                string strConexion = ConfigurationManager.ConnectionStrings["db_sarv_radio"].ConnectionString;
                 // Delete and insert run as one command, so this computer keeps one status row; it
                 // is not a transaction, so a failed insert leaves no row.
                 string sql = @"Delete From tbl_status_grabaciones Where IDComputadora=@IDComputadora;";
@@ -112,7 +113,7 @@ namespace P_1003_MOVETOSARV
                 {
                     MySqlCommand comando = new MySqlCommand(sql, conn);
                     comando.Parameters.AddWithValue("@IDPais", IDPais);
-                    comando.Parameters.AddWithValue("@IDComputadora", IDComputadora ?? string.Empty);
+                    comando.Parameters.AddWithValue("@IDComputadora", IDComputadora ?? Environment.MachineName);
                     comando.Parameters.AddWithValue("@Archivos", archivosEnJson);
                     comando.Parameters.AddWithValue("@IDRegistros", Registros);
                     conn.Open();
@@ -136,7 +137,7 @@ namespace P_1003_MOVETOSARV
         /// </summary>
         public static void TestSerializacion()
         {
-            string strConexion = "server=dbmysql4.example;uid=sa;pwd=<DB_PASSWORD>;database=db_sarv_radio;";
+            string strConexion = ConfigurationManager.ConnectionStrings["db_sarv_radio"].ConnectionString;
             string sql = @"Select Archivos From tbl_status_grabaciones Where IDPais=506 Limit 1";
             var archivosEnJson = string.Empty;
             using (MySqlConnection conn = new MySqlConnection(strConexion))

@@ -21,7 +21,8 @@ namespace P_1003_MOVETOSARV.Tests
     public class MainClassTests : IDisposable
     {
         const string strConexion = "server=dbmysql4.example;uid=sa;pwd=<DB_PASSWORD>;database=db_sarv_radio;";
-        const string IDComputadora = "TEST-MOVETOSARV";
+        // Setup never sets IDComputadora, so the report keys the row by the machine name.
+        static readonly string IDComputadora = Environment.MachineName;
         const string sqlLimpiar = "Delete From tbl_grabaciones Where IDRegistro Between 880001 And 880099 Or IDRegistro Between 506880001 And 506880099; " +
                                   "Delete From tbl_status_grabaciones Where IDPais=506 Or IDComputadora=@IDComputadora";
         readonly string dirTemp = Path.Combine(Path.GetTempPath(), "movetosarv_" + Guid.NewGuid().ToString("N"));
@@ -79,6 +80,8 @@ namespace P_1003_MOVETOSARV.Tests
             Grabacion(880006, hoy.AddDays(-40).AddHours(10), Path.Combine("Procesados", "880006.mp3"));
             Grabacion(880007, hoy.AddDays(-5).AddHours(10), Path.Combine("Procesados", "880007.mp3"));
             File.WriteAllText(Path.Combine(dirArchivos, "junk.txt"), "x");
+            // Row of another computer whose IDComputadora is unset as well.
+            Ejecutar("Insert Into tbl_status_grabaciones(IDPais, IDComputadora, Archivos, IDRegistros) Values(506, '', '[]', '[]')");
 
             string salida = Correr(new string[0], "");
 
@@ -93,6 +96,7 @@ namespace P_1003_MOVETOSARV.Tests
             Assert.Single(Registros);
             var IDs = JsonConvert.DeserializeObject<List<long>>(Registros[0]);
             Assert.Equal(new long[] { 880001, 880002, 506880003, 880004, 880005, 880007 }, IDs.OrderBy(o => o % 1000000).ToArray());
+            Assert.Equal(new[] { "[]" }, Consultar("Select IDRegistros From tbl_status_grabaciones Where IDPais=506 And IDComputadora=''"));
         }
 
         [Fact]
@@ -150,7 +154,6 @@ namespace P_1003_MOVETOSARV.Tests
             Param.Servers = Servers.Split(',').Where(o => o != string.Empty).ToList();
             Param.dirArchivos = dirArchivos;
             Param.ArchivosEnviar = 1;
-            Param.IDComputadora = IDComputadora;
             File.WriteAllText(clsParamMove.strDireccion, JsonConvert.SerializeObject(Param));
         }
 

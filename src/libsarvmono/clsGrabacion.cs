@@ -1,4 +1,5 @@
 using System;
+using System.Configuration;
 using MySql.Data.MySqlClient;
 
 namespace libsarvmono
@@ -26,7 +27,7 @@ namespace libsarvmono
             {
                 return null;
             }
-            string strConexion = "server=dbmysql4.example;uid=sa;pwd=<DB_PASSWORD>;database=db_sarv_radio;";
+            string strConexion = ConfigurationManager.ConnectionStrings["db_sarv_radio"].ConnectionString;
             string sql = @"Select IDRegistro, Canal, HoraInicio, HoraFinal From tbl_grabaciones Where IDRegistro=@IDRegistro";
             using (MySqlConnection conn = new MySqlConnection(strConexion))
             {
