@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Diagnostics;
+using System.Configuration;
 using System.Net.Sockets;
 using System.Collections.Generic;
 using MySql.Data.MySqlClient;
@@ -20,7 +21,7 @@ namespace P_1003_MOVETOSARV.Tests
     /// </summary>
     public class MainClassTests : IDisposable
     {
-        const string strConexion = "server=dbmysql4.example;uid=sa;pwd=<DB_PASSWORD>;database=db_sarv_radio;";
+        static readonly string strConexion = ConfigurationManager.ConnectionStrings["db_sarv_radio"].ConnectionString;
         // Setup never sets IDComputadora, so the report keys the row by the machine name.
         static readonly string IDComputadora = Environment.MachineName;
         const string sqlLimpiar = "Delete From tbl_grabaciones Where IDRegistro Between 880001 And 880099 Or IDRegistro Between 506880001 And 506880099; " +
