@@ -135,7 +135,7 @@ namespace P_1003_MOVETOSARV
                 try
                 {
                     FileInfo Item = new FileInfo(item.Archivo);
-                    File.Move(item.Archivo, Path.Combine(dirProcesados, Item.Name)); ;
+                    File.Move(item.Archivo, Path.Combine(dirProcesados, Item.Name));
                 }
                 catch (Exception ex)
                 {
@@ -250,13 +250,9 @@ namespace P_1003_MOVETOSARV
             {
 
 
+                fs = new FileStream(Archivo, FileMode.Open, FileAccess.Read);
+
                 // Get the object used to communicate with the server.
-                string PathOrigen = Archivo;
-                string fileName = new FileInfo(PathOrigen).Name;
-
-                fs = new FileStream(PathOrigen, FileMode.Open, FileAccess.Read);
-
-                FileInfo owsf = new FileInfo(Archivo);
                 string uri = string.Format("ftp://{0}/{1}/{2}", Server, Directorio, NombreDestino);
                 Console.WriteLine("Nombre final en el FTP {0}", uri);
                 FtpWebRequest request = WebRequest.Create(uri) as FtpWebRequest;

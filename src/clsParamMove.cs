@@ -24,7 +24,7 @@ namespace P_1003_MOVETOSARV
         /// name.
         /// </summary>
         public string IDComputadora { get; set; }
-        public static string strDireccion = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "paramMove.txt").ToString();
+        public static string strDireccion = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "paramMove.txt");
         /// <summary>
         /// Any read or parse failure returns null, which makes Main start the setup instead.
         /// </summary>

@@ -99,9 +99,7 @@ namespace P_1003_MOVETOSARV
                 // Delete and insert run as one command, so this computer keeps one status row; it
                 // is not a transaction, so a failed insert leaves no row.
                 string sql = @"Delete From tbl_status_grabaciones Where IDComputadora=@IDComputadora;";
-                // Not used in the insert.
                 var Enteros = listaGrabaciones.Select(o => o.g.IDRegistro).ToList();
-                var Archivos = listaGrabaciones.Select(o => o.Archivo).ToList();
                 // Stores the full objects, including the recording records, as one JSON text
                 // column.
                 var archivosEnJson = JsonConvert.SerializeObject(listaGrabaciones);
