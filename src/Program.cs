@@ -81,8 +81,8 @@ namespace P_1003_MOVETOSARV
 
             var dirProcesados = Path.Combine(QueHay.dirArchivos, "Procesados");
             clsUtilidades.CreateDirectory(dirProcesados);
-            DateTime HoyX = DateTime.Now.Date;
-            DateTime FechaMinima = HoyX.AddDays(QueHay.DiasAtras * -1);
+            DateTime Hoy = DateTime.Now.Date;
+            DateTime FechaMinima = Hoy.AddDays(QueHay.DiasAtras * -1);
             // This overrides the DiasAtras date just computed, so DiasAtras has no effect on the
             // daytime filter.
             FechaMinima = new DateTime(2017, 6, 1);//Por Capricho, esta es el tope para todos los paises.
@@ -185,8 +185,8 @@ namespace P_1003_MOVETOSARV
                                            item.g.IDRegistro + ".mp3");
                 if (resultado)
                 {
-                    FileInfo Itema = new FileInfo(item.Archivo);
-                    File.Move(item.Archivo, Path.Combine(dirProcesados, Itema.Name));
+                    FileInfo Item = new FileInfo(item.Archivo);
+                    File.Move(item.Archivo, Path.Combine(dirProcesados, Item.Name));
                 }
             }
             catch (Exception ex)
@@ -206,7 +206,7 @@ namespace P_1003_MOVETOSARV
             int idpais = Convert.ToInt32(Console.ReadLine());
 
             Console.WriteLine("Cuantos dias atras se procesan?");
-            int diasx = Convert.ToInt32(Console.ReadLine());
+            int diasAtras = Convert.ToInt32(Console.ReadLine());
 
             Console.WriteLine("Coloque la lista de Servers donde se cargaran los archivos, separados por comas");
 
@@ -222,7 +222,7 @@ namespace P_1003_MOVETOSARV
 
             clsParamMove queMeInteresaGrabar = new clsParamMove();
             queMeInteresaGrabar.IDPais = idpais;
-            queMeInteresaGrabar.DiasAtras = diasx;
+            queMeInteresaGrabar.DiasAtras = diasAtras;
             queMeInteresaGrabar.Servers = new List<string>();
             // Spaces and empty items are dropped, and each entry becomes a server host in the FTP URI.
             var separados = Servers.Replace(" ", string.Empty).Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
@@ -232,8 +232,8 @@ namespace P_1003_MOVETOSARV
             }
             queMeInteresaGrabar.dirArchivos = DirArchivos;
             queMeInteresaGrabar.ArchivosEnviar = cantidad;
-            var JsonX = JsonConvert.SerializeObject(queMeInteresaGrabar);
-            File.WriteAllText(clsParamMove.strDireccion, JsonX);
+            var paramEnJson = JsonConvert.SerializeObject(queMeInteresaGrabar);
+            File.WriteAllText(clsParamMove.strDireccion, paramEnJson);
             Console.WriteLine("Parametros guardados");
         }
 
@@ -306,7 +306,7 @@ namespace P_1003_MOVETOSARV
             Console.WriteLine("Revision de Archivos por borrar...");
             var listaArchivos = Directory.GetFiles(dirProcesados);
 
-            List<clsArchivoGrabacion> listaCumplenTiempo = new List<clsArchivoGrabacion>();
+            List<clsArchivoGrabacion> listaGrabaciones = new List<clsArchivoGrabacion>();
             foreach (var o in listaArchivos)
             {
                 FileInfo Item = new FileInfo(o);
@@ -329,12 +329,12 @@ namespace P_1003_MOVETOSARV
                 var ARG = new clsArchivoGrabacion();
                 ARG.g = g;
                 ARG.Archivo = o;
-                listaCumplenTiempo.Add(ARG);
+                listaGrabaciones.Add(ARG);
             }
             // Compares against the current time minus 35 days, so the cutoff includes the time of
             // day.
-            var listadeBorrar = listaCumplenTiempo.Where(o => o.g.HoraInicio.Date < DateTime.Now.AddDays(-35)).ToList();
-            Console.WriteLine("En la carpeta hay {0} archivos, pero solo {1} deben ser borrados", listaCumplenTiempo.Count, listadeBorrar.Count);
+            var listadeBorrar = listaGrabaciones.Where(o => o.g.HoraInicio.Date < DateTime.Now.AddDays(-35)).ToList();
+            Console.WriteLine("En la carpeta hay {0} archivos, pero solo {1} deben ser borrados", listaGrabaciones.Count, listadeBorrar.Count);
             // eliminar.
             foreach (var item in listadeBorrar)
             {

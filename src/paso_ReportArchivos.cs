@@ -34,7 +34,7 @@ namespace P_1003_MOVETOSARV
             var listaArchivosNORMALES = Directory.GetFiles(Param.dirArchivos);
             // Throws if the "Procesados" folder is missing; Main creates it before calling this.
             var listaArchivosProcesados = Directory.GetFiles(dirProcesados);
-            List<clsArchivoGrabacion> listaCumplenTiempo = new List<clsArchivoGrabacion>();
+            List<clsArchivoGrabacion> listaGrabaciones = new List<clsArchivoGrabacion>();
             foreach (var o in listaArchivosNORMALES)
             {
                 FileInfo Item = new FileInfo(o);
@@ -58,7 +58,7 @@ namespace P_1003_MOVETOSARV
                 ARG.g = g;
                 ARG.Archivo = o;
                 ARG.Tamano = Item.Length;
-                listaCumplenTiempo.Add(ARG);
+                listaGrabaciones.Add(ARG);
             }
 
             foreach (var o in listaArchivosProcesados)
@@ -84,11 +84,11 @@ namespace P_1003_MOVETOSARV
                 ARG.g = g;
                 ARG.Archivo = o;
                 ARG.Tamano = Item.Length;
-                listaCumplenTiempo.Add(ARG);
+                listaGrabaciones.Add(ARG);
             }
 
             // Both lists are combined, so the report covers pending and archived files together.
-            InsertDataBase(listaCumplenTiempo, Param.IDPais, Param.IDComputadora);
+            InsertDataBase(listaGrabaciones, Param.IDPais, Param.IDComputadora);
             Console.WriteLine("Finalizado el reporte");
         }
         static void InsertDataBase(List<clsArchivoGrabacion> listaGrabaciones, int IDPais, string IDComputadora)
@@ -99,12 +99,12 @@ namespace P_1003_MOVETOSARV
                 // Delete and insert run as one command, so this computer keeps one status row; it
                 // is not a transaction, so a failed insert leaves no row.
                 string sql = @"Delete From tbl_status_grabaciones Where IDComputadora=@IDComputadora;";
-                var Enteros = listaGrabaciones.Select(o => o.g.IDRegistro).ToList();
+                var IDRegistros = listaGrabaciones.Select(o => o.g.IDRegistro).ToList();
                 // Stores the full objects, including the recording records, as one JSON text
                 // column.
                 var archivosEnJson = JsonConvert.SerializeObject(listaGrabaciones);
                 Console.WriteLine("Metiendo el Json");
-                var Registros = JsonConvert.SerializeObject(Enteros);
+                var Registros = JsonConvert.SerializeObject(IDRegistros);
                 sql += "Insert Into tbl_status_grabaciones(IDPais, IDComputadora, Archivos, IDRegistros) Values(@IDPais,@IDComputadora,@Archivos,@IDRegistros)";
 
                 using (MySqlConnection conn = new MySqlConnection(strConexion))
